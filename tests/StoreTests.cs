@@ -16,7 +16,7 @@ namespace Fenrilor.Tests;
 public class AdminTests
 {
     [Fact]
-    public async Task Install_MakesTablesSettingsWidgetTaskAndResources_AndUninstallRemovesThemWithTheAttribute()
+    public async Task Install_MakesTablesSettingsWidgetTaskAndResources_OnceWhenInstalledTwice()
     {
         using var store = new Store();
         await store.Install();
@@ -29,7 +29,12 @@ public class AdminTests
         var task = Assert.Single(store.Rows<ScheduleTask>());
         Assert.Equal(("Fenrilor: repeat orders", 120, true), (task.Name, task.Seconds, task.Enabled));
         Assert.Contains(store.Rows<LocaleStringResource>(), r => r.ResourceName == "Plugins.Misc.Fenrilor.SyncNow");
+    }
 
+    [Fact]
+    public async Task Uninstall_RemovesWidgetTaskAttributeWithItsMappingsSettingsResourcesAndTables()
+    {
+        using var store = new Store();
         await store.ConnectWithPlan();
         Assert.NotEmpty(store.Rows<ProductAttributeMapping>());
         Assert.Contains("Install", await store.Post("/Admin/Plugin/Uninstall", ("systemName", "Misc.Fenrilor")));
@@ -108,7 +113,7 @@ public class AdminTests
 public class StorefrontTests
 {
     [Fact]
-    public async Task ProductPage_ShowsTheBlockForAPlanProductOnly_AndTheAccountLinksToThePortal()
+    public async Task ProductPage_ShowsTheBlockForAPlanProductOnly_AndNothingUnconnected()
     {
         using var store = new Store();
         await store.Install();
@@ -119,6 +124,13 @@ public class StorefrontTests
         Assert.Contains("value=\"every-4-weeks\" /> Every 4 weeks", page);
         Assert.Contains("value=\"every-1-weeks\" /> Every week", page);
         Assert.DoesNotContain("fenrilor-subscription", await store.Get("/product/2"));
+    }
+
+    [Fact]
+    public async Task AccountPage_LinksToThePortal()
+    {
+        using var store = new Store();
+        await store.Connect();
         Assert.Contains($"<a href=\"{Store.Api}/portal/{store.Settings.ShopId}\">My subscriptions</a>", await store.Get("/customer/info"));
     }
 
