@@ -39,7 +39,7 @@ public class Program
 
         app.MapPost("/api/nop/register", async (HttpRequest request) =>
         {
-            var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            var body = JsonNode.Parse(await BodyAsync(request));
             var email = body?["email"]?.GetValue<string>();
             if (string.IsNullOrWhiteSpace(email))
                 return Results.BadRequest(new { error = "email is required" });
