@@ -58,7 +58,7 @@ public class FenrilorPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     /// </summary>
     public override string GetConfigurationPageUrl()
     {
-        return _nopUrlHelper.RouteUrl("Plugin.Misc.Fenrilor.Configure");
+        return _nopUrlHelper.RouteUrl(FenrilorDefaults.ConfigureRoute);
     }
 
     public Task<IList<string>> GetWidgetZonesAsync()
@@ -89,25 +89,25 @@ public class FenrilorPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         await _settingService.SaveSettingAsync(new FenrilorSettings());
 
         // show up in the Widgets area (Local plugins → Fenrilor → Configure)
-        if (!_widgetSettings.ActiveWidgetSystemNames.Contains("Misc.Fenrilor"))
+        if (!_widgetSettings.ActiveWidgetSystemNames.Contains(FenrilorDefaults.SystemName))
         {
             // The Contains check above keeps a reinstall from adding the name twice, and the
             // widget settings are saved only when they actually changed.
-            _widgetSettings.ActiveWidgetSystemNames.Add("Misc.Fenrilor");
+            _widgetSettings.ActiveWidgetSystemNames.Add(FenrilorDefaults.SystemName);
             await _settingService.SaveSettingAsync(_widgetSettings);
         }
 
         // create the repeat-order task only if it does not exist yet
-        if (await _scheduleTaskService.GetTaskByTypeAsync("Nop.Plugin.Misc.Fenrilor.Services.FenrilorSyncTask, Nop.Plugin.Misc.Fenrilor") == null)
+        if (await _scheduleTaskService.GetTaskByTypeAsync(FenrilorDefaults.SyncTaskType) == null)
         {
             // The Type string must name the task class and its assembly exactly, because both
             // install and uninstall look the task up by it. Seconds is the run interval (every 120
             // s), and StopOnError false keeps the task scheduled after a failed run.
             await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
             {
-                Name = "Fenrilor: repeat orders",
-                Seconds = 120,
-                Type = "Nop.Plugin.Misc.Fenrilor.Services.FenrilorSyncTask, Nop.Plugin.Misc.Fenrilor",
+                Name = FenrilorDefaults.SyncTaskName,
+                Seconds = FenrilorDefaults.SyncTaskSeconds,
+                Type = FenrilorDefaults.SyncTaskType,
                 Enabled = true,
                 LastEnabledUtc = DateTime.UtcNow,
                 StopOnError = false
@@ -148,13 +148,13 @@ public class FenrilorPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     public override async Task UninstallAsync()
     {
         // leave the Widgets area
-        if (_widgetSettings.ActiveWidgetSystemNames.Contains("Misc.Fenrilor"))
+        if (_widgetSettings.ActiveWidgetSystemNames.Contains(FenrilorDefaults.SystemName))
         {
-            _widgetSettings.ActiveWidgetSystemNames.Remove("Misc.Fenrilor");
+            _widgetSettings.ActiveWidgetSystemNames.Remove(FenrilorDefaults.SystemName);
             await _settingService.SaveSettingAsync(_widgetSettings);
         }
 
-        var task = await _scheduleTaskService.GetTaskByTypeAsync("Nop.Plugin.Misc.Fenrilor.Services.FenrilorSyncTask, Nop.Plugin.Misc.Fenrilor");
+        var task = await _scheduleTaskService.GetTaskByTypeAsync(FenrilorDefaults.SyncTaskType);
         if (task != null)
         {
             await _scheduleTaskService.DeleteTaskAsync(task);
@@ -177,7 +177,7 @@ public class FenrilorPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         await _settingService.DeleteSettingAsync<FenrilorSettings>();
         // The trailing dot limits the removal to keys under Plugins.Misc.Fenrilor., which covers
         // every resource added at install.
-        await _localizationService.DeleteLocaleResourcesAsync("Plugins.Misc.Fenrilor.");
+        await _localizationService.DeleteLocaleResourcesAsync(FenrilorDefaults.ResourcePrefix);
 
         await base.UninstallAsync();
     }

@@ -11,7 +11,7 @@ public class RouteProvider : IRouteProvider
         // Gives the admin panel a fixed URL in the Admin area. The route name is used when links
         // to it are generated.
         endpointRouteBuilder.MapControllerRoute(
-            "Plugin.Misc.Fenrilor.Configure",
+            FenrilorDefaults.ConfigureRoute,
             "Admin/Fenrilor/Configure",
             new { controller = "FenrilorAdmin", action = "Configure", area = "Admin" });
     }
