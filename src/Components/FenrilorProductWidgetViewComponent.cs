@@ -19,7 +19,7 @@ public class FenrilorProductWidgetViewComponent : NopViewComponent
     }
 
     private async Task<string> T(string key)
-        => await _localization.GetResourceAsync($"Plugins.Misc.Fenrilor.{key}");
+        => await _localization.GetResourceAsync($"{FenrilorDefaults.ResourcePrefix}{key}");
 
     /// <summary>
     /// The unit key gains an "s" when Count is not 1. Count 1 with Unit "week" uses Unit.week and

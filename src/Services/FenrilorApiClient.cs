@@ -20,7 +20,7 @@ public class FenrilorApiClient
         // The timeout and user agent are set on the injected client; HttpClient throws if these
         // are changed after it has sent a request.
         _http.Timeout = TimeSpan.FromSeconds(20);
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("Fenrilor-nopCommerce/4.90.2");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd($"Fenrilor-nopCommerce/{FenrilorDefaults.PluginVersion}");
     }
 
     private static string Hex(byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();

@@ -141,7 +141,7 @@ public class FenrilorService
             currency = await PrimaryCurrencyAsync(),
             timezone = StoreTimeZone(),
             nop_version = "5.00",
-            plugin_version = "4.90.2",
+            plugin_version = FenrilorDefaults.PluginVersion,
         });
         _settings.ShopId = reg?["shop_id"]?.GetValue<string>();
         _settings.SecretEncrypted = _encryption.EncryptText(reg?["secret"]?.GetValue<string>());
@@ -192,7 +192,7 @@ public class FenrilorService
 
         var attribute = new ProductAttribute
         {
-            Name = "Subscription",
+            Name = FenrilorDefaults.AttributeName,
             Description = "Fenrilor: the delivery frequency of a subscription (filled in by the product page).",
         };
         await _attributeService.InsertProductAttributeAsync(attribute);
