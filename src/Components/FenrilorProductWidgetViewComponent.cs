@@ -44,11 +44,11 @@ public class FenrilorProductWidgetViewComponent : NopViewComponent
 
         if (widgetZone == PublicWidgetZones.AccountNavigationAfter)
         {
-            var appLink = _fenrilor.PortalUrl();
+            var portalUrl = _fenrilor.PortalUrl();
             // No portal URL means no account link.
-            if (appLink is null) return Content(string.Empty);
+            if (portalUrl is null) return Content(string.Empty);
             return View("~/Plugins/Misc.Fenrilor/Views/AccountLink.cshtml", new AccountLinkModel(
-                appLink, await T("MySubscriptions")));
+                portalUrl, await T("MySubscriptions")));
         }
 
         // Any other zone or payload renders empty.
